@@ -37,7 +37,7 @@ public partial class App : Application
         if (replaced is not null)
         {
             // A launcher of this copy might be blocked on this signal for up to five seconds.
-            if (EventWaitHandle.TryOpenExisting(Update.Replacement.StartedEventName(replaced.OldProcessId), out var started))
+            if (EventWaitHandle.TryOpenExisting(Update.Replacement.StartedEventName(replaced.OldProcessId, BuildSuffix), out var started))
                 using (started) started.Set();
             // On timeout startup carries on; the old copy then still holds the mutex and is left
             // to TakeOverFromOlderCopies below.

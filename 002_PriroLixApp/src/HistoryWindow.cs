@@ -65,7 +65,7 @@ public partial class HistoryWindow : Window
 
         // When there are no devices, the default tuple gives a null Device. Select then falls
         // through to Draw, which shows the empty message.
-        Select(unit ?? history.Units().FirstOrDefault().Device);
+        Select(unit ?? history.Units().FirstOrDefault().Unit);
         Chart.SizeChanged += (_, _) => Draw();
     }
 

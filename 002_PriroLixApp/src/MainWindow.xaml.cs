@@ -328,7 +328,7 @@ public partial class MainWindow : Window
         {
             // While a device charges, or is full, the estimate is the time until full; otherwise
             // it is the time left.
-            var closing = d.Last?.Charge is ChargeState.Charging or ChargeState.Full;
+            var closing = d.Last?.Charge is ChargeState.Charging or ChargeState.ChargingSlow;
             return closing
                 ? BatteryHistory.DescribeFull(_history.UntilFull(d, now))
                 : BatteryHistory.Describe(_history.Remaining(d, now));
@@ -419,7 +419,7 @@ public partial class MainWindow : Window
         var changes = _connectionNotifier.Due(devices, DateTime.UtcNow);
         if (changes.Count == 0) return;
         if (!_settings.ConnectionNotification) return;
-        var lines = changes.Select(x => x.Back
+        var lines = changes.Select(x => x.Connected
             ? $"{x.Device.Name} is back."
             : $"{x.Device.Name} turned off or went to sleep.").ToList();
         Log.Write("Connection notification: " + string.Join("; ", lines));
@@ -508,7 +508,7 @@ public partial class MainWindow : Window
         Func<DeviceState, Thresholds> limits = _settings.LimitsFor;
         var now = DateTime.UtcNow;
         _flyout.Show(_shownDevices, now, limits,
-            d => d.Last?.Charge is ChargeState.Charging or ChargeState.Full
+            d => d.Last?.Charge is ChargeState.Charging or ChargeState.ChargingSlow
                 ? BatteryHistory.DescribeFull(_history.UntilFull(d, now))
                 : BatteryHistory.Describe(_history.Remaining(d, now)));
         _flyout.Open();
@@ -518,7 +518,7 @@ public partial class MainWindow : Window
     {
         Tone.Warning => WarningBrush,
         Tone.Critical => CriticalBrush,
-        Tone.Unknown => MutedBrush,
+        Tone.Muted => MutedBrush,
         _ => _normalBrush,
     };
 
@@ -683,7 +683,7 @@ public partial class MainWindow : Window
         {
             Tone.Warning => WarningBrush,
             Tone.Critical => CriticalBrush,
-            Tone.Unknown => MutedBrush,
+            Tone.Muted => MutedBrush,
             _ => _normalBrush,
         };
         return new DeviceRow(glyph, name, percent, fill, info.PercentText,

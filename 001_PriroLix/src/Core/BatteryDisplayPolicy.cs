@@ -70,7 +70,7 @@ public static class BatteryDisplayPolicy
     // The bolt follows the last reading while the device is online.
     static ChargeMark MarkFor(DeviceState s) => s switch
     {
-        { Presence: Presence.Online, Last: { Charge: ChargeState.Recharging or ChargeState.Full } } => ChargeMark.Charging,
+        { Presence: Presence.Online, Last: { Charge: ChargeState.Charging or ChargeState.ChargingSlow } } => ChargeMark.Charging,
         { Presence: Presence.Online, Last.Charge: ChargeState.Complete } => ChargeMark.Full,
         _ => ChargeMark.None,
     };
@@ -88,7 +88,7 @@ public static class BatteryDisplayPolicy
     static Tone ToneFor(DeviceState s, Thresholds limits) =>
         s is not { Presence: Presence.Online, Last: { } r }
             ? Tone.Muted
-            : r.Charge is ChargeState.Recharging or ChargeState.Full or ChargeState.Complete
+            : r.Charge is ChargeState.Charging or ChargeState.ChargingSlow or ChargeState.Complete
                 ? Tone.Normal // charging: no alarm
                 : r.Percent <= limits.Critical ? Tone.Critical
                 : r.Percent <= limits.Warning ? Tone.Warning

@@ -52,15 +52,15 @@ public sealed class BatteryHistory
         {
             foreach (var device in devices)
             {
-                if (device.Presence != Presence.Connected || device.Last is not { } reading) continue;
+                if (device.Presence != Presence.Online || device.Last is not { } reading) continue;
                 if (device.LastReadUtc is not { } t) continue;
                 var unit = DeviceUnit.Of(device);
                 // A renamed device counts as a change so the new name is saved.
                 if (!_names.TryGetValue(unit, out var name) || name != device.Name)
                 { _names[unit] = device.Name; saved = true; }
-                var rising = reading.Charge is ChargeState.Charging or ChargeState.Calibrating;
+                var rising = reading.Charge is ChargeState.Charging or ChargeState.ChargingSlow;
                 // Complete or external power counts as charging for the log and stops the falling
-                // run, but only Charging or Calibrating extends the rising run.
+                // run, but only Charging or ChargingSlow extends the rising run.
                 var charging = rising || reading.Charge == ChargeState.Complete || reading.ExternalPower;
                 saved |= Log(unit, t, reading.Percent, charging);
                 // Each reading feeds both runs; the one not active for it is removed, so a device

@@ -22,7 +22,7 @@ public sealed class ChargeLimitNotifier
             // limit twice.
             if (d.Presence != Presence.Online || d.Last is not { } b)
                 continue;
-            if (b.Charge is not (ChargeState.Charging or ChargeState.Complete or ChargeState.Slow))
+            if (b.Charge is not (ChargeState.Charging or ChargeState.Complete or ChargeState.ChargingSlow))
             {
                 _announced.Remove(d.Key);
                 continue;

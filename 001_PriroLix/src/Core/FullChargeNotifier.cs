@@ -23,7 +23,7 @@ public sealed class FullChargeNotifier
 
             switch (b.Charge)
             {
-                case ChargeState.Charging or ChargeState.Slow:
+                case ChargeState.Charging or ChargeState.ChargingSlow:
                     _charging.Add(d.Key);
                     break;
 
@@ -33,7 +33,7 @@ public sealed class FullChargeNotifier
                     due.Add(d);
                     break;
 
-                // Discharging, Invalid and Unknown: the next session must not inherit this one.
+                // Discharging, Error and Unknown: the next session must not inherit this one.
                 default:
                     _charging.Remove(d.Key);
                     break;

@@ -37,7 +37,7 @@ public sealed class LowBatteryNotifier
                 continue;
             // Charging re-arms the almost-empty notice but not the daily one, so a brief charge
             // does not bring an extra warning that day.
-            if (b.Charge is ChargeState.Charging or ChargeState.Complete or ChargeState.Slow)
+            if (b.Charge is ChargeState.Charging or ChargeState.Complete or ChargeState.ChargingSlow)
             {
                 _almostEmptyAnnounced.Remove(d.Key);
                 continue;
