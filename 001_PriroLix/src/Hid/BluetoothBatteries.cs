@@ -76,7 +76,7 @@ public static class BluetoothBatteries {
   }
   private static string? String(byte[]? b) => b == null ? null : Encoding.Unicode.GetString(b).TrimEnd('\0');
   private static IReadOnlyList<string> Strings(byte[]? b) => b == null ? [] : Encoding.Unicode.GetString(b).Split('\0', StringSplitOptions.RemoveEmptyEntries);
-  private static string? InstanceId(nint set, ref NativeMethods.SP_DEVINFO_DATA info) {
+  internal static string? InstanceId(nint set, ref NativeMethods.SP_DEVINFO_DATA info) {
     var chars = new char[512];
     // Required includes the terminating null, so one character is dropped; for example required 20
     // gives a 19-character ID.
