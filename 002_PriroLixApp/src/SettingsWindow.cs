@@ -335,6 +335,50 @@ public partial class SettingsWindow : Window
         CriticalText.Text = $"{(int)CriticalSlider.Value}%";
     }
 
+    /// <summary>Sets every control from the settings; the handlers stay quiet until it is done.</summary>
+    private void Load()
+    {
+        _ready = false;
+        var settings = _main.Settings;
+        var colour = settings.EffectiveBarColour;
+        foreach (var (tile, entry) in _tiles) tile.IsChecked = entry == colour;
+
+        TopmostBox.IsChecked = settings.AlwaysOnTop;
+        AutostartBox.IsChecked = _main.AutostartEnabled();
+        FullScreenBox.IsChecked = settings.HideInFullScreen;
+        OpacitySlider.Value = settings.EffectiveOpacityPercent;
+        ThemeSystemRadio.IsChecked = settings.EffectiveTheme == "system";
+        ThemeLightRadio.IsChecked = settings.EffectiveTheme == "light";
+        ThemeDarkRadio.IsChecked = settings.EffectiveTheme == "dark";
+
+        // Before the device choices, which read it to enable the tray choice.
+        TrayPerDeviceBox.IsChecked = settings.TrayPerDevice;
+        AddDeviceChoices();
+        ShowLimits();
+
+        NotifyBox.IsChecked = settings.LowBatteryNotification;
+        SoundBox.IsChecked = settings.LowBatterySound;
+        Remind1Radio.IsChecked = settings.ReminderHours == 1;
+        Remind4Radio.IsChecked = settings.ReminderHours == 4;
+        RemindDayRadio.IsChecked = settings.ReminderHours is not (1 or 4);
+        FullChargeBox.IsChecked = settings.FullChargeNotification;
+        UnplugBox.IsChecked = settings.EffectiveUnplugAt is not null;
+        UnplugSlider.Value = settings.EffectiveUnplugAt ?? 80;
+        ConnectionBox.IsChecked = settings.ConnectionNotification;
+
+        TrayPercentRadio.IsChecked = settings.TrayShowsPercent;
+        TrayDeviceRadio.IsChecked = settings.TrayShowsDevice;
+        TrayBatteryRadio.IsChecked = !settings.TrayShowsPercent && !settings.TrayShowsDevice;
+        TrayClickListRadio.IsChecked = settings.TrayClickShowsList;
+        TrayClickWindowRadio.IsChecked = !settings.TrayClickShowsList;
+        OtherBluetoothBox.IsChecked = settings.OtherBluetoothDevices;
+        ShowHidden();
+
+        ShowNotificationOptions();
+        ShowValues();
+        _ready = true;
+    }
+
     private void OnDefaults(object sender, RoutedEventArgs e)
     {
         var ask = MessageBox.Show(this,
