@@ -20,6 +20,7 @@ public sealed class BatteryMonitor : IDisposable
     private IReadOnlyList<IHidppTransport> _transports = [];
     private List<DeviceState> _rows = [];
     private ITimer? _timer;
+    private string? _found;
     private volatile bool _disposed;
 
     /// <summary>The rows changed; raised with <see cref="Snapshot"/>.</summary>
@@ -52,7 +53,9 @@ public sealed class BatteryMonitor : IDisposable
             foreach (var transport in opened) transport.DeviceReported += OnReported;
             _transports = opened;
             ReceiverCount = opened.Count(t => t.Kind != ReceiverKind.Direct);
-            _log($"Rescan: {ReceiverCount} receiver(s), {opened.Count - ReceiverCount} direct device(s)");
+            // Logged when it changes, not at every retry.
+            var found = $"{ReceiverCount} receiver(s) and {opened.Count - ReceiverCount} direct device(s) opened";
+            if (found != _found) _log(_found = found);
             await ReadAllAsync();
         }
         finally

@@ -48,15 +48,14 @@ public sealed partial class BoltReceiver
             if (Receivers.TryGetValue(productId, out var kind) != receivers) continue;
             if (!receivers) kind = ReceiverKind.Direct;
             var name = receivers ? $"{kind} receiver {productId:X4}" : $"Device {productId:X4}";
+            // Failures are not logged here: a failed open is retried every 30 seconds, and the status line shows them.
             try
             {
                 opened.Add(new BoltReceiver(HidChannel.Open(device), kind, name, log));
-                log("Opened " + name);
             }
             catch (Exception e) when (e is Win32Exception or IOException or UnauthorizedAccessException)
             {
                 failures.Add($"{name}: {e.Message}");
-                log($"{name} could not be opened: {e.Message}");
             }
         }
         return opened;
