@@ -1,5 +1,4 @@
 using System.Buffers.Binary;
-using System.Text;
 using PriroLix.Core;
 
 namespace PriroLix.Hidpp;
@@ -41,13 +40,9 @@ public static class BoltPairing
     public static uint Serial(ReadOnlySpan<byte> frame) =>
         frame.Length >= 12 ? BinaryPrimitives.ReadUInt32BigEndian(frame.Slice(8, 4)) : 0u;
 
-    // The length is at byte 6 and the text begins at byte 7; it keeps no more than the reply holds.
-    public static string Name(ReadOnlySpan<byte> frame)
-    {
-        if (frame.Length < 8) return "";
-        int length = Math.Min(frame[6], frame.Length - 7);
-        string name = Encoding.UTF8.GetString(frame.Slice(7, length));
-        int end = name.IndexOf('\0');
-        return end < 0 ? name : name[..end];
-    }
+    /// <summary>
+    /// The length is at byte 6 and the text begins at byte 7, after the part number: a Unifying name reply's
+    /// layout one byte later.
+    /// </summary>
+    public static string Name(ReadOnlySpan<byte> frame) => frame.Length < 8 ? "" : UnifyingPairing.Name(frame[1..]);
 }
