@@ -49,9 +49,6 @@ internal sealed class StandInReceiver : IReportChannel
                 _devices[kind == ReceiverKind.Direct ? (byte)0xFF : (byte)(i + 1)] = device;
     }
 
-    /// <summary>Every request written, in order.</summary>
-    public List<byte[]> Written { get; } = [];
-
     public void StartReading(Action<byte[]> onReport, Action<string> log, Action<string> onFault)
     {
         _onReport = onReport;
@@ -63,7 +60,6 @@ internal sealed class StandInReceiver : IReportChannel
 
     public int Write(byte[] data, int timeoutMs)
     {
-        lock (Written) Written.Add(data);
         Answer(data);
         return data.Length;
     }
