@@ -101,8 +101,9 @@ public partial class MainWindow : Window
             null,
             Log.Write);
         // DevicesChanged and Rescanned are raised off the UI thread, so both are marshalled back
-        // through the dispatcher before anything touches the window.
-        _monitor.DevicesChanged += _ => Dispatcher.InvokeAsync(() => Render(_monitor.Snapshot()));
+        // through the dispatcher before anything touches the window; one queued as the window
+        // closes is dropped, like a late Rescanned in OnRescanned.
+        _monitor.DevicesChanged += _ => Dispatcher.InvokeAsync(() => { if (!_closed) Render(_monitor.Snapshot()); });
         _monitor.Rescanned += () => Dispatcher.InvokeAsync(OnRescanned);
 
         _rescanDebounce.Tick += async (_, _) => { _rescanDebounce.Stop(); await RescanAsync(); };

@@ -28,6 +28,9 @@ public class PlacementTests
         Assert.Equal(new PixelRect(3640, 740, 3840, 1040), WindowPlacement.AfterDrop(dropped, Areas));
         var fine = new PixelRect(10, 10, 210, 310);
         Assert.Equal(fine, WindowPlacement.AfterDrop(fine, Areas));
+        // Only the top strip must be on a work area, so a bottom hanging off the screen stays.
+        var hangsBelow = new PixelRect(100, 900, 300, 1300);
+        Assert.Equal(hangsBelow, WindowPlacement.AfterDrop(hangsBelow, Areas));
         Assert.Equal(dropped, WindowPlacement.AfterDrop(dropped, []));
     }
 

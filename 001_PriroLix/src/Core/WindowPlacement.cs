@@ -62,11 +62,11 @@ public static class WindowPlacement
     }
 
     /// <summary>
-    /// Where a finished move should leave the window. A move that ends on no work area is pulled
-    /// onto the nearest one rather than left off-screen.
+    /// Where a finished move should leave the window. A move whose top strip ends on no work area
+    /// is pulled onto the nearest one rather than left off-screen.
     /// </summary>
     public static PixelRect AfterDrop(PixelRect window, IReadOnlyList<PixelRect> workAreas)
-        => IsOnAWorkArea(window, workAreas)
+        => IsOnAWorkArea(TopStrip(window), workAreas)
             ? window
             : ClosestFit(window, workAreas) ?? window;
 
