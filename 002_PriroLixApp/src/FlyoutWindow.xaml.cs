@@ -47,9 +47,7 @@ public partial class FlyoutWindow : Window
         List.ItemsSource = devices.Select(d =>
         {
             var info = BatteryDisplayPolicy.Describe(d, nowUtc, limitsFor(d), remaining(d));
-            return new DeviceRow(GlyphOf(d.Kind), d.Name, Math.Round(info.Fraction * 100), _brushFor(info.Tone),
-                info.PercentText, info.Dimmed ? 0.55 : 1.0, info.Tooltip, info.Charge == ChargeMark.Charging,
-                info.Charge == ChargeMark.None ? Visibility.Hidden : Visibility.Visible, d);
+            return DeviceRow.Of(d, info, _brushFor(info.Tone));
         }).ToList();
         Empty.Visibility = devices.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
     }

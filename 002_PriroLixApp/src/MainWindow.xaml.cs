@@ -673,26 +673,7 @@ public partial class MainWindow : Window
             + $"WA {SystemParameters.WorkArea.Right:0},{SystemParameters.WorkArea.Bottom:0} "
             + $"PX {_placer.DescribePixels()}");
 
-    private DeviceRow ToRow(DeviceState d, DisplayInfo info)
-    {
-        var glyph = FlyoutWindow.GlyphOf(d.Kind);
-        var name = d.Name;
-        // Fraction runs from 0 to 1 and is rounded to a whole percent for the bar, so 0.456 gives
-        // 46.
-        double percent = Math.Round(info.Fraction * 100);
-        var fill = info.Tone switch
-        {
-            Tone.Warning => WarningBrush,
-            Tone.Critical => CriticalBrush,
-            Tone.Muted => MutedBrush,
-            _ => _normalBrush,
-        };
-        return new DeviceRow(glyph, name, percent, fill, info.PercentText,
-            info.Dimmed ? 0.55 : 1.0, info.Tooltip,
-            info.Charge == ChargeMark.Charging,
-            info.Charge == ChargeMark.None ? Visibility.Hidden : Visibility.Visible,
-            d);
-    }
+    private DeviceRow ToRow(DeviceState d, DisplayInfo info) => DeviceRow.Of(d, info, BrushFor(info.Tone));
 
     private void OnDragStart(object sender, MouseButtonEventArgs e)
     {
