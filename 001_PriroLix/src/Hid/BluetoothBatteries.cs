@@ -15,11 +15,10 @@ public static class BluetoothBatteries {
   private const uint TypeByte = 3, TypeGuid = 13, TypeFileTime = 16, TypeBoolean = 17, TypeString = 18, TypeStringList = 8210;
   public static IReadOnlyList<DeviceState> Read(Action<string>? log = null) => Read(log, true);
   internal static IReadOnlyList<DeviceState> Read(Action<string>? log, bool connectedOnly) {
-    var grouped = new Dictionary<Guid, (string Name, bool Le, int Percent, DateTime? Read, DeviceKind Kind)>();
+    var grouped = new Dictionary<Guid, (string Name, bool Bluetooth, int Percent, DateTime? Read, DeviceKind Kind)>();
     foreach (var enumerator in new[] { "BTHLE", "BTHENUM" }) {
-      // Flag 4 asks for all device classes under this enumerator; adding 2 keeps only devices
-      // present now.
-      var set = NativeMethods.SetupDiGetClassDevsW(nint.Zero, enumerator, nint.Zero, (connectedOnly ? 2u : 0u) | 4u);
+      // All device classes under this enumerator; with DIGCF_PRESENT only devices present now.
+      var set = NativeMethods.SetupDiGetClassDevsW(nint.Zero, enumerator, nint.Zero, (connectedOnly ? NativeMethods.DIGCF_PRESENT : 0u) | NativeMethods.DIGCF_ALLCLASSES);
       if (set == NativeMethods.INVALID_HANDLE) continue;
       try {
         for (uint index = 0; ;index++) {
@@ -45,7 +44,7 @@ public static class BluetoothBatteries {
           var taken = time?.Length == 8 ? DateTime.FromFileTimeUtc(BitConverter.ToInt64(time)) : (DateTime?)null;
           var kind = KindOf(Strings(Get(set, ref info, ContainerFmt, 90, TypeStringList)));
           // A known kind from an earlier entry is kept when the replacing entry's kind is Unknown.
-          if (!grouped.TryGetValue(id, out var old) || (!old.Le && bluetooth)) grouped[id] = (name!, bluetooth, battery[0], taken, kind == DeviceKind.Unknown && old.Kind != DeviceKind.Unknown ? old.Kind : kind);
+          if (!grouped.TryGetValue(id, out var old) || (!old.Bluetooth && bluetooth)) grouped[id] = (name!, bluetooth, battery[0], taken, kind == DeviceKind.Unknown && old.Kind != DeviceKind.Unknown ? old.Kind : kind);
         }
       } catch (Exception e) when (e is System.ComponentModel.Win32Exception or ArgumentException) { log?.Invoke("Bluetooth batteries could not be read: " + e.Message);
       } finally { NativeMethods.SetupDiDestroyDeviceInfoList(set); }
