@@ -27,15 +27,15 @@ public sealed class UpdateClient
     /// </summary>
     const string Unreachable = "Could not reach www.pelnoza.com. Check the internet connection and try again.";
 
-    private readonly System.Net.Http.HttpClient _http;
-    private readonly System.Uri _baseAddress;
+    private readonly HttpClient _http;
+    private readonly Uri _baseAddress;
     private readonly TimeSpan _idle;
 
     /// <param name="idleTimeout">
     /// How long a download may go without producing a byte before it is abandoned with an explanation, instead of
     /// the progress bar and the Cancel button freezing with no way out. Defaults to 30 seconds.
     /// </param>
-    public UpdateClient(System.Net.Http.HttpClient http, System.Uri baseAddress, TimeSpan? idleTimeout = null)
+    public UpdateClient(HttpClient http, Uri baseAddress, TimeSpan? idleTimeout = null)
     {
         _http = http;
         _baseAddress = baseAddress;
@@ -43,7 +43,7 @@ public sealed class UpdateClient
     }
 
     /// <summary>The manifest's address under the configured base address.</summary>
-    public Uri ManifestAddress => new(_baseAddress, "battery-monitor.json");
+    public Uri ManifestAddress => new(_baseAddress, UpdateInfo.ManifestName);
 
     public Uri ExeAddress(UpdatePayload p) => new(_baseAddress, p.File);
 
@@ -51,19 +51,18 @@ public sealed class UpdateClient
     public async Task<string> FetchManifestAsync(CancellationToken ct)
     {
         // The manifest is a few hundred bytes; a hostile or broken server must not be able to hand over something that fills memory.
-        const long maxSize = 64 * 1024;
         using var response = await SendAsync(ManifestAddress, ct);
         // ContentLength may be absent. The bounded read below catches that case.
-        if (response.Content.Headers.ContentLength is > maxSize)
+        if (response.Content.Headers.ContentLength is > UpdateInfo.MaxManifestBytes)
             throw new UpdateException(Unreachable);
         await using var body = await OpenAsync(response, ct);
         // One spare byte lets an oversize body show itself: reading 65,537 bytes proves the 64 KiB
         // limit was exceeded.
-        var buffer = new byte[maxSize + 1];
+        var buffer = new byte[UpdateInfo.MaxManifestBytes + 1];
         int read, total = 0;
         while (total < buffer.Length && (read = await ReadAsync(body, buffer.AsMemory(total), ct)) > 0)
             total += read;
-        if (total > maxSize)
+        if (total > UpdateInfo.MaxManifestBytes)
             throw new UpdateException(Unreachable);
         return Encoding.UTF8.GetString(buffer, 0, total);
     }
