@@ -37,7 +37,7 @@ public sealed record TraySummary(
     /// <param name="remaining">A remaining-life forecast for a device, or <c>null</c> when it
     /// cannot be made; shown on the line of an online device that is not full.</param>
     public static TraySummary Of(IReadOnlyList<DeviceState> devices, DateTime nowUtc,
-        Thresholds limits, string title = "Calvedor Battery Monitor", System.Func<DeviceState, string?>? remaining = null,
+        Thresholds limits, string title = "Calvedor Battery Monitor", Func<DeviceState, string?>? remaining = null,
         Func<DeviceState, bool>? follow = null)
         => Of(devices, nowUtc, _ => limits, title, remaining, follow);
 
