@@ -60,7 +60,7 @@ public partial class App : Application
 
         // Can't be waited on without it: a second copy refuses to start until this process is gone.
         try { _showEvent = new EventWaitHandle(false, EventResetMode.AutoReset, ShowEventName); }
-        catch (Exception ex) when (ex is System.Threading.WaitHandleCannotBeOpenedException or UnauthorizedAccessException or IOException)
+        catch (Exception ex) when (ex is WaitHandleCannotBeOpenedException or UnauthorizedAccessException or IOException)
         { Log.Write("Show signal could not be set up: " + ex.Message); }
         // Marked handled so a UI exception is logged and the app keeps running; the AppDomain
         // handler below can only log, the process still ends.

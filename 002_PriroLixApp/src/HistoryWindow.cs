@@ -63,7 +63,7 @@ public partial class HistoryWindow : Window
             RangePanel.Children.Add(radio);
         }
 
-        // When there are no devices, the default tuple gives a null Device. Select then falls
+        // When there are no devices, the default tuple gives a null Unit. Select then falls
         // through to Draw, which shows the empty message.
         Select(unit ?? history.Units().FirstOrDefault().Unit);
         Chart.SizeChanged += (_, _) => Draw();

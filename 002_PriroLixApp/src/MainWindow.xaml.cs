@@ -31,7 +31,7 @@ public partial class MainWindow : Window
     private readonly AppSettings _settings;
     private readonly IStartWithWindows _autostart = new RunKeyStartup(new Autostart(
         Environment.ProcessPath ?? "PritaNia.exe",
-        "Software\\Microsoft\\Windows\\CurrentVersion\\Run"));
+        Autostart.RunKeyPath));
     private readonly BatteryMonitor _monitor;
     private readonly WindowPlacer _placer;
     private readonly System.Windows.Threading.DispatcherTimer _rescanDebounce = new() { Interval = TimeSpan.FromSeconds(2) };
@@ -357,7 +357,7 @@ public partial class MainWindow : Window
         // device survives a change of display name.
         bool TrayShows(DeviceState d) => trayDevice is null || DeviceUnit.Of(d) == trayDevice;
         _tray.Update(TraySummary.Of(shown, now, Limits, TrayTitle,
-            d => Remaining(d), trayDevice is null ? null : TrayShows));
+            Remaining, trayDevice is null ? null : TrayShows));
         // One battery per device, for the per-device tray.
         _tray.UpdateDevices(_settings.TrayPerDevice
             ? shown.Select(d => (d.Key, TraySummary.Of([d], now, Limits, TrayTitle,
@@ -506,16 +506,15 @@ public partial class MainWindow : Window
         // Clearing the field when the list closes lets the next click build a new list and stops
         // Render updating a closed window.
         _flyout.Closed += (_, _) => _flyout = null;
-        Func<DeviceState, Thresholds> limits = _settings.LimitsFor;
         var now = DateTime.UtcNow;
-        _flyout.Show(_shownDevices, now, limits,
+        _flyout.Show(_shownDevices, now, _settings.LimitsFor,
             d => d.Last?.Charge is ChargeState.Charging or ChargeState.ChargingSlow
                 ? BatteryHistory.DescribeFull(_history.UntilFull(d, now))
                 : BatteryHistory.Describe(_history.Remaining(d, now)));
         _flyout.Open();
     }
 
-    private System.Windows.Media.Brush BrushFor(Tone tone) => tone switch
+    private Brush BrushFor(Tone tone) => tone switch
     {
         Tone.Warning => WarningBrush,
         Tone.Critical => CriticalBrush,

@@ -68,7 +68,7 @@ public partial class SettingsWindow : Window
         LimitsDevicePanel.Visibility = devices.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
     }
 
-    private static void AddChoice(System.Windows.Controls.Panel panel, string group,
+    private static void AddChoice(Panel panel, string group,
         string text, bool chosen, Action onChosen)
     {
         var choice = new RadioButton
