@@ -102,14 +102,14 @@ public partial class App : Application
         }
         // The mutex turns free when the process dies, not when Process exposes it, so wait a moment
         // rather than retrying straight away against the copy that is about to be gone.
-        var give = DateTime.UtcNow + TimeSpan.FromSeconds(3);
+        var deadline = DateTime.UtcNow + TimeSpan.FromSeconds(3);
         // Polls every 100 ms until the three-second deadline, so roughly 30 attempts before giving
         // up with null.
         while (true)
         {
             var taken = SingleInstance.TryClaim(MutexName);
             if (taken is not null) return taken;
-            if (DateTime.UtcNow >= give) return null;
+            if (DateTime.UtcNow >= deadline) return null;
             Thread.Sleep(100);
         }
     }

@@ -87,7 +87,7 @@ internal sealed class LenientDeviceLimitsConverter : JsonConverter<List<DeviceLi
     private static string Str(JsonElement e, string p) =>
         e.TryGetProperty(p, out JsonElement v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
     private static int? Int(JsonElement e, string p) =>
-        e.TryGetProperty(p, out JsonElement v) && v.ValueKind == JsonValueKind.Number && v.TryGetInt32(out int n) ? n : (int?)null;
+        e.TryGetProperty(p, out JsonElement v) && v.ValueKind == JsonValueKind.Number && v.TryGetInt32(out int n) ? n : null;
 
     public override void Write(Utf8JsonWriter writer, List<DeviceLimit> value, JsonSerializerOptions options) {
         if (value == null) { writer.WriteNullValue(); return; }
