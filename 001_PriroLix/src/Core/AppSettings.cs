@@ -1,3 +1,4 @@
+using System.Text.Json;
 using System.Text.Json.Serialization;
 
 namespace PriroLix.Core;
@@ -248,29 +249,29 @@ internal sealed class LenientHiddenListConverter : JsonConverter<List<HiddenDevi
     /// </summary>
     public override bool HandleNull => true;
 
-    public override List<HiddenDevice> Read(ref System.Text.Json.Utf8JsonReader reader, Type typeToConvert,
-                                            System.Text.Json.JsonSerializerOptions options) {
+    public override List<HiddenDevice> Read(ref Utf8JsonReader reader, Type typeToConvert,
+                                            JsonSerializerOptions options) {
         // Only an object is skipped; other scalar tokens are single tokens, so the reader already
         // rests on the value's last token.
-        if (reader.TokenType != System.Text.Json.JsonTokenType.StartArray) {
-            if (reader.TokenType == System.Text.Json.JsonTokenType.StartObject) reader.Skip();
+        if (reader.TokenType != JsonTokenType.StartArray) {
+            if (reader.TokenType == JsonTokenType.StartObject) reader.Skip();
             return null;
         }
         List<HiddenDevice> list = new();
-        while (reader.Read() && reader.TokenType != System.Text.Json.JsonTokenType.EndArray) {
+        while (reader.Read() && reader.TokenType != JsonTokenType.EndArray) {
             // Non-object elements are skipped one by one, so the rest of the array still loads.
-            if (reader.TokenType != System.Text.Json.JsonTokenType.StartObject) { reader.Skip(); continue; }
+            if (reader.TokenType != JsonTokenType.StartObject) { reader.Skip(); continue; }
             string unit = null, name = null;
-            while (reader.Read() && reader.TokenType != System.Text.Json.JsonTokenType.EndObject) {
+            while (reader.Read() && reader.TokenType != JsonTokenType.EndObject) {
                 // A non-name token here leaves p null, so whatever value follows it is read and
                 // then discarded.
-                string p = reader.TokenType == System.Text.Json.JsonTokenType.PropertyName ? reader.GetString() : null;
+                string p = reader.TokenType == JsonTokenType.PropertyName ? reader.GetString() : null;
                 reader.Read();
                 // Only string values count; a number in Unit or Name reads as missing.
-                string v = reader.TokenType == System.Text.Json.JsonTokenType.String ? TryString(ref reader) : null;
+                string v = reader.TokenType == JsonTokenType.String ? TryString(ref reader) : null;
                 // Nested containers are skipped so the inner loop's next Read lands on the
                 // following property and not inside the container.
-                if (reader.TokenType is System.Text.Json.JsonTokenType.StartObject or System.Text.Json.JsonTokenType.StartArray)
+                if (reader.TokenType is JsonTokenType.StartObject or JsonTokenType.StartArray)
                     reader.Skip();
                 if (p == "Unit") unit = v; else if (p == "Name") name = v;
             }
@@ -285,13 +286,13 @@ internal sealed class LenientHiddenListConverter : JsonConverter<List<HiddenDevi
     /// This mirrors the string converter's guard, so a bad string value drops one field instead of
     /// failing the load.
     /// </summary>
-    private static string TryString(ref System.Text.Json.Utf8JsonReader reader) {
+    private static string TryString(ref Utf8JsonReader reader) {
         try { return reader.GetString(); }
         catch (InvalidOperationException) { return null; }
     }
 
-    public override void Write(System.Text.Json.Utf8JsonWriter writer, List<HiddenDevice> value,
-                               System.Text.Json.JsonSerializerOptions options) {
+    public override void Write(Utf8JsonWriter writer, List<HiddenDevice> value,
+                               JsonSerializerOptions options) {
         // A null list is written as null, which reads back as null rather than an empty list.
         if (value == null) { writer.WriteNullValue(); return; }
         writer.WriteStartArray();
