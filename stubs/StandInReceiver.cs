@@ -162,11 +162,12 @@ internal sealed class StandInReceiver : IReportChannel
 
     private static byte[] BigEndian(uint value) => [(byte)(value >> 24), (byte)(value >> 16), (byte)(value >> 8), (byte)value];
 
-    /// <summary>A long report: the device index, two more bytes, then the parameters, padded to 20 bytes.</summary>
-    private static byte[] Long(byte index, byte b2, byte b3, byte[] parameters)
+    /// <summary>A long report: the device index, the feature index and function (for a register, the sub-ID and
+    /// register), then the parameters, padded to 20 bytes.</summary>
+    private static byte[] Long(byte index, byte featureIndex, byte function, byte[] parameters)
     {
         var report = new byte[20];
-        (report[0], report[1], report[2], report[3]) = ((byte)0x11, index, b2, b3);
+        (report[0], report[1], report[2], report[3]) = ((byte)0x11, index, featureIndex, function);
         parameters.CopyTo(report, 4);
         return report;
     }
