@@ -173,21 +173,21 @@ public sealed partial class BoltReceiver : IHidppTransport
     }
 
     /// <summary>A battery reply or event, whose parameters start at byte 4.</summary>
-    internal static BatteryReading Battery(ushort feature, byte[] f)
+    internal static BatteryReading Battery(ushort feature, byte[] report)
     {
         switch (feature)
         {
             case UnifiedBattery:
-                var level = (f[5] & 8) != 0 ? BatteryLevel.Full : (f[5] & 4) != 0 ? BatteryLevel.Good
-                    : (f[5] & 2) != 0 ? BatteryLevel.Low : (f[5] & 1) != 0 ? BatteryLevel.Critical : BatteryLevel.Unknown;
-                var charge = f[6] <= 4 ? (ChargeState)f[6] : ChargeState.Unknown;
+                var level = (report[5] & 8) != 0 ? BatteryLevel.Full : (report[5] & 4) != 0 ? BatteryLevel.Good
+                    : (report[5] & 2) != 0 ? BatteryLevel.Low : (report[5] & 1) != 0 ? BatteryLevel.Critical : BatteryLevel.Unknown;
+                var charge = report[6] <= 4 ? (ChargeState)report[6] : ChargeState.Unknown;
                 // A device that reports levels only gives 0 percent; its level stands in, estimated.
-                if (f[4] == 0 && level > BatteryLevel.Critical)
-                    return new(level == BatteryLevel.Full ? 90 : level == BatteryLevel.Good ? 50 : 20, level, charge, f[7] != 0, true);
-                return new(f[4], level, charge, f[7] != 0);
+                if (report[4] == 0 && level > BatteryLevel.Critical)
+                    return new(level == BatteryLevel.Full ? 90 : level == BatteryLevel.Good ? 50 : 20, level, charge, report[7] != 0, true);
+                return new(report[4], level, charge, report[7] != 0);
             case BatteryStatus:
                 // 0 discharging, 1 recharging, 2 almost full, 3 charged, 4 slow recharge, 5 to 7 errors.
-                var state = f[6] switch
+                var state = report[6] switch
                 {
                     0 => ChargeState.Discharging,
                     1 or 2 => ChargeState.Charging,
@@ -195,18 +195,18 @@ public sealed partial class BoltReceiver : IHidppTransport
                     4 => ChargeState.ChargingSlow,
                     _ => ChargeState.Error,
                 };
-                return new(f[4], BluetoothBatteries.LevelOf(f[4]), state, f[6] is >= 1 and <= 4);
+                return new(report[4], BluetoothBatteries.LevelOf(report[4]), state, report[6] is >= 1 and <= 4);
             default:
                 // Millivolts and flags: bit 7 on external power, then the low bits 0 charging, 1 complete, 7 error.
-                bool external = (f[6] & 0x80) != 0;
-                var voltageState = !external ? ChargeState.Discharging : (f[6] & 7) switch
+                bool external = (report[6] & 0x80) != 0;
+                var voltageState = !external ? ChargeState.Discharging : (report[6] & 7) switch
                 {
                     0 => ChargeState.Charging,
                     1 => ChargeState.Complete,
                     7 => ChargeState.Error,
                     _ => ChargeState.Discharging,
                 };
-                int percent = PercentOf(BinaryPrimitives.ReadUInt16BigEndian(f.AsSpan(4, 2)));
+                int percent = PercentOf(BinaryPrimitives.ReadUInt16BigEndian(report.AsSpan(4, 2)));
                 return new(percent, BluetoothBatteries.LevelOf(percent), voltageState, external, true);
         }
     }
