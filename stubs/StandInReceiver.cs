@@ -167,7 +167,7 @@ internal sealed class StandInReceiver : IReportChannel
     private static byte[] Long(byte index, byte featureIndex, byte function, byte[] parameters)
     {
         var report = new byte[20];
-        (report[0], report[1], report[2], report[3]) = ((byte)0x11, index, featureIndex, function);
+        (report[0], report[1], report[2], report[3]) = (0x11, index, featureIndex, function);
         parameters.CopyTo(report, 4);
         return report;
     }

@@ -101,7 +101,7 @@ public partial class HistoryWindow : Window
         var from = now - _span;
         // With no device selected, an empty list is used, so the empty message shows and no lines
         // are drawn.
-        var samples = _unit is null ? (IReadOnlyList<BatteryHistory.Sample>)[] : _history.Samples(_unit, from);
+        var samples = _unit is null ? [] : _history.Samples(_unit, from);
         Empty.Visibility = samples.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
 
         var plotW = width - left;

@@ -25,7 +25,7 @@ public sealed class MonitorTests : IDisposable
         {
             var channel = new StandInReceiver(r.Kind, r.Devices);
             lock (_opened) _opened.Add(channel);
-            return (IHidppTransport)new BoltReceiver(channel, r.Kind, r.Kind + " stand-in", Log, 300);
+            return new BoltReceiver(channel, r.Kind, r.Kind + " stand-in", Log, 300);
         }).ToList(), Poll, _time, Log);
         return _monitor;
     }
