@@ -47,19 +47,17 @@ public partial class HistoryWindow : Window
         foreach (var (device, label) in history.Units())
         {
             var radio = Pill(label, "Device");
-            var chosen = device;
-            radio.Checked += (_, _) => { _unit = chosen; Draw(); };
+            radio.Checked += (_, _) => { _unit = device; Draw(); };
             _deviceButtons[device] = radio;
             DevicePanel.Children.Add(radio);
         }
         foreach (var (label, span) in Ranges)
         {
             var radio = Pill(label, "Range");
-            var chosen = span;
             // This is set before the handler is attached, so building the range buttons never
             // triggers a draw.
             radio.IsChecked = span == _span;
-            radio.Checked += (_, _) => { _span = chosen; Draw(); };
+            radio.Checked += (_, _) => { _span = span; Draw(); };
             RangePanel.Children.Add(radio);
         }
 

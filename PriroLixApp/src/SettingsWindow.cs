@@ -62,8 +62,7 @@ public partial class SettingsWindow : Window
         foreach (var device in devices)
         {
             var unit = DeviceUnit.Of(device);
-            var name = device.Name;
-            AddChoice(LimitsDevicePanel, "LimitsDevice", name, false, () => SelectLimits(unit, name));
+            AddChoice(LimitsDevicePanel, "LimitsDevice", device.Name, false, () => SelectLimits(unit, device.Name));
         }
         LimitsDevicePanel.Visibility = devices.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
     }
@@ -151,11 +150,9 @@ public partial class SettingsWindow : Window
             var show = new Button { Content = "Show", Padding = new Thickness(12, 2, 12, 2) };
             show.SetResourceReference(StyleProperty, "QuietButton");
             AutomationProperties.SetName(show, $"Show {hidden.Name}");
-            // Copied into a local so each button's handler keeps its own unit.
-            var unit = hidden.Unit;
             // The list is rebuilt so the unhidden device disappears from it and HiddenNone
             // updates.
-            show.Click += (_, _) => { _main.Unhide(unit); ShowHidden(); };
+            show.Click += (_, _) => { _main.Unhide(hidden.Unit); ShowHidden(); };
             DockPanel.SetDock(show, Dock.Right);
             line.Children.Add(show);
 
