@@ -28,7 +28,7 @@ public static class WindowPlacement
         window.Left,
         window.Top,
         // ToInt, not a cast: the sums are taken in long so they cannot wrap negative.
-        ToInt(Math.Max((long)window.Right, window.Left + 1L)),
+        ToInt(Math.Max(window.Right, window.Left + 1L)),
         ToInt(window.Top + Math.Clamp(window.Bottom - (long)window.Top, 1L, GripHeight)));
 
     public static bool IsOnAWorkArea(PixelRect strip, IReadOnlyList<PixelRect> workAreas)
@@ -49,10 +49,10 @@ public static class WindowPlacement
         long height = Math.Max(0L, (long)window.Bottom - window.Top);
         // Taking the maximum last means a window wider than the area aligns its left edge with the
         // area's left and overhangs on the right.
-        long left = Math.Max((long)workArea.Left, Math.Min(window.Left, workArea.Right - width));
+        long left = Math.Max(workArea.Left, Math.Min(window.Left, workArea.Right - width));
         // Likewise the top edge wins over the bottom, keeping the title strip reachable when the
         // window is too tall.
-        long top = Math.Max((long)workArea.Top, Math.Min(window.Top, workArea.Bottom - height));
+        long top = Math.Max(workArea.Top, Math.Min(window.Top, workArea.Bottom - height));
 
         return new PixelRect(
             ToInt(left),
